@@ -93,7 +93,6 @@ namespace FileRelay.Client.Tests
                     Step(() => Ctl<Label>(Open<SendForm>(), "_statusLabel").Text.StartsWith("Erreur"), () => { }));
 
                 Assert.Contains(run.Messages, m => m.Contains("Authentification refusée"));
-                Assert.Equal(TestRelay.MasterKey, SettingsManager.Load().MasterKey = TestRelay.MasterKey);
                 Assert.Empty(relay.List(relay.Send()));
             }
         }

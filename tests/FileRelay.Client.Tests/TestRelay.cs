@@ -3,6 +3,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading.Tasks;
 using FileRelay.Client.Services;
 using Xunit;
@@ -45,6 +46,10 @@ namespace FileRelay.Client.Tests
             _server = new server::FileRelay.Server.RelayServer(Url, MasterKey, Path.Combine(Root, "data"), Downloads);
             _server.Start();
 
+            // Chaque test part de réglages neufs, comme un premier démarrage.
+            string settingsFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "FileRelay", "settings.json");
+            if (File.Exists(settingsFile)) File.Delete(settingsFile);
+            typeof(SettingsManager).GetField("_cached", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
             var s = SettingsManager.Load();
             s.ServerUrl = Url;
             s.MasterKey = MasterKey;

@@ -11,19 +11,22 @@ namespace FileRelay.Client.Tests
     /// <summary>
     /// Joue l'utilisateur : sur un thread STA, lance l'interface puis, à chaque tick, répond aux
     /// boîtes de message (textes notés dans Messages) et exécute l'étape suivante dès qu'elle est prête.
-    /// Toutes les étapes faites, les fenêtres encore ouvertes sont fermées.
+    /// Toutes les étapes faites, les fenêtres encore ouvertes sont fermées ; sans étape,
+    /// l'interface doit se terminer d'elle-même.
     /// </summary>
     internal sealed class UiRun
     {
         public readonly List<string> Messages = new List<string>();
         private readonly Queue<(Func<bool> ready, Action act)> _steps;
         private readonly Func<string, DialogResult> _answer;
+        private readonly bool _hadSteps;
         private Exception _error;
 
         private UiRun(Func<string, DialogResult> answer, (Func<bool>, Action)[] steps)
         {
             _answer = answer ?? (_ => DialogResult.OK);
             _steps = new Queue<(Func<bool>, Action)>(steps);
+            _hadSteps = steps.Length > 0;
         }
 
         public static (Func<bool>, Action) Step(Func<bool> ready, Action act) => (ready, act);
@@ -51,8 +54,12 @@ namespace FileRelay.Client.Tests
             return work;
         }
 
+        /// <summary>Vrai pendant que la fin du jeu ferme les fenêtres restantes.</summary>
+        public static bool Sweeping { get; private set; }
+
         private void Execute(Action start)
         {
+            Sweeping = false;
             DateTime deadline = DateTime.UtcNow.AddSeconds(60);
             var timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += (s, e) =>
@@ -65,12 +72,23 @@ namespace FileRelay.Client.Tests
                         string text = (string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box);
                         Messages.Add(text);
                         string button = _answer(text).ToString();
-                        box.Controls.OfType<Button>().First(b => b.Text == button).PerformClick();
+                        var buttons = box.Controls.OfType<Button>().ToList();
+                        if (!buttons.Any(b => b.Text == button)) _error = new InvalidOperationException("pas de bouton " + button + " : " + text);
+                        (buttons.FirstOrDefault(b => b.Text == button) ?? buttons[0]).PerformClick();
                         return;
                     }
-                    if (_steps.Count > 0 && DateTime.UtcNow < deadline)
+                    if (DateTime.UtcNow > deadline)
                     {
-                        if (_steps.Peek().ready()) _steps.Dequeue().act();
+                        _error = new TimeoutException("délai dépassé ; messages : " + string.Join(" | ", Messages));
+                    }
+                    else if (_steps.Count > 0)
+                    {
+                        // The step runs after this tick: a dialog it opens must not block the timer.
+                        if (_steps.Peek().ready()) Post(_steps.Dequeue().act);
+                        return;
+                    }
+                    else if (!_hadSteps)
+                    {
                         return;
                     }
                 }
@@ -79,11 +97,21 @@ namespace FileRelay.Client.Tests
                     _error = ex;
                 }
                 timer.Stop();
+                Sweeping = true;
                 foreach (var f in OpenForms()) f.Close();
             };
             timer.Start();
             try { start(); }
             finally { timer.Dispose(); }
+        }
+
+        private void Post(Action act)
+        {
+            SynchronizationContext.Current.Post(_ =>
+            {
+                try { act(); }
+                catch (Exception ex) { _error = ex; }
+            }, null);
         }
 
         public static List<Form> OpenForms() => Application.OpenForms.Cast<Form>().ToList();
