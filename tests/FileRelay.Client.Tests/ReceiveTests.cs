@@ -26,7 +26,7 @@ namespace FileRelay.Client.Tests
 
         private static void SetDestination(string folder) => Ctl<ComboBox>(Receive, "_destinationCombo").Text = folder;
 
-        private static (Func<bool>, Action) EnterCode(string code) =>
+        internal static (Func<bool>, Action) EnterCode(string code) =>
             Step(() => Open<PasswordPromptForm>() != null, () =>
             {
                 var prompt = Open<PasswordPromptForm>();
@@ -76,10 +76,9 @@ namespace FileRelay.Client.Tests
         [Fact]
         public void Cancelling_the_code_prompt_closes_the_receive_window()
         {
-            bool closedByItself = false;
-            Run(() => { var form = new ReceiveForm(); form.FormClosed += (s, e) => closedByItself = !Sweeping; Application.Run(form); }, null,
-                Step(() => Open<PasswordPromptForm>() != null, () => Ctl<Button>(Open<PasswordPromptForm>(), "_cancelButton").PerformClick()));
-            Assert.True(closedByItself);
+            Run(() => Application.Run(new ReceiveForm()), null,
+                Step(() => Open<PasswordPromptForm>() != null, () => Ctl<Button>(Open<PasswordPromptForm>(), "_cancelButton").PerformClick()),
+                EndsByItself);
         }
 
         [Fact]

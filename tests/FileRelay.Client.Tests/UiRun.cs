@@ -29,6 +29,9 @@ namespace FileRelay.Client.Tests
             _hadSteps = steps.Length > 0;
         }
 
+        /// <summary>Dernière étape : l'interface doit se fermer d'elle-même.</summary>
+        public static readonly (Func<bool>, Action) EndsByItself = (null, null);
+
         public static (Func<bool>, Action) Step(Func<bool> ready, Action act) => (ready, act);
 
         public static UiRun Run(Action start, Func<string, DialogResult> answer, params (Func<bool>, Action)[] steps)
@@ -38,7 +41,7 @@ namespace FileRelay.Client.Tests
             Work.Add(() => { try { run.Execute(start); } finally { done.Set(); } });
             Assert.True(done.Wait(TimeSpan.FromSeconds(90)), "l'interface ne s'est pas terminée");
             if (run._error != null) throw new Exception("Étape en échec : " + run._error.Message, run._error);
-            Assert.True(run._steps.Count == 0, "étapes non atteintes : " + run._steps.Count + " ; messages : " + string.Join(" | ", run.Messages));
+            Assert.True(run._steps.All(step => step.ready == null), "étapes non atteintes : " + run._steps.Count + " ; messages : " + string.Join(" | ", run.Messages));
             return run;
         }
 
@@ -54,12 +57,8 @@ namespace FileRelay.Client.Tests
             return work;
         }
 
-        /// <summary>Vrai pendant que la fin du jeu ferme les fenêtres restantes.</summary>
-        public static bool Sweeping { get; private set; }
-
         private void Execute(Action start)
         {
-            Sweeping = false;
             DateTime deadline = DateTime.UtcNow.AddSeconds(60);
             var timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += (s, e) =>
@@ -84,7 +83,7 @@ namespace FileRelay.Client.Tests
                     else if (_steps.Count > 0)
                     {
                         // The step runs after this tick: a dialog it opens must not block the timer.
-                        if (_steps.Peek().ready()) Post(_steps.Dequeue().act);
+                        if (_steps.Peek().ready != null && _steps.Peek().ready()) Post(_steps.Dequeue().act);
                         return;
                     }
                     else if (!_hadSteps)
@@ -97,7 +96,6 @@ namespace FileRelay.Client.Tests
                     _error = ex;
                 }
                 timer.Stop();
-                Sweeping = true;
                 foreach (var f in OpenForms()) f.Close();
             };
             timer.Start();
