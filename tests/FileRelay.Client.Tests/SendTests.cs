@@ -20,7 +20,7 @@ namespace FileRelay.Client.Tests
         }
 
         [Fact]
-        public void SendForm_registers_then_uploads_a_file_and_a_folder_that_come_back_intact()
+        public async Task SendForm_registers_then_uploads_a_file_and_a_folder_that_come_back_intact()
         {
             using (var relay = new TestRelay())
             {
@@ -41,7 +41,7 @@ namespace FileRelay.Client.Tests
                 Assert.True(folder.IsDirectory);
                 Assert.Equal(2, folder.EntryCount);
 
-                Task.Run(async () =>
+                await Task.Run(async () =>
                 {
                     using (var api = relay.Api())
                     {
@@ -56,13 +56,13 @@ namespace FileRelay.Client.Tests
 
                         await api.DeleteAsync(sentFile.Id);
                     }
-                }).GetAwaiter().GetResult();
+                });
                 Assert.DoesNotContain(relay.List(code), f => f.Id == sentFile.Id);
             }
         }
 
         [Fact]
-        public void A_second_instance_hands_its_paths_through_the_pipe_and_they_go_under_the_same_code()
+        public async Task A_second_instance_hands_its_paths_through_the_pipe_and_they_go_under_the_same_code()
         {
             using (var relay = new TestRelay())
             {
@@ -76,7 +76,7 @@ namespace FileRelay.Client.Tests
                         () => handoff = Task.Run(() => Call(typeof(SendInstance), "TrySendToExisting", new object[] { new[] { second } }))),
                     Step(() => AllSent(Open<SendForm>(), 2), () => code = Ctl<TextBox>(Open<SendForm>(), "_codeBox").Text));
 
-                Assert.True((bool)handoff.Result);
+                Assert.True((bool)await handoff);
                 Assert.Equal(new[] { "premier.txt", "second.txt" }, relay.List(code).Select(f => f.FileName).OrderBy(n => n));
             }
         }
