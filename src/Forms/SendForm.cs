@@ -80,7 +80,7 @@ namespace FileRelay.Client.Forms
             _sending = true;
             try
             {
-                while (_pending.Count > 0 && !IsDisposed)
+                while (_pending.Count > 0)
                 {
                     await SendOneAsync(_pending.Dequeue());
                 }

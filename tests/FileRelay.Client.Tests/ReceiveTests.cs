@@ -190,7 +190,7 @@ namespace FileRelay.Client.Tests
                 Assert.Null(json["MasterKey"]);
 
                 // Un nouveau démarrage relit le fichier.
-                typeof(SettingsManager).GetField("_cached", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, null);
+                TestRelay.ForgetCachedSettings();
                 Run(() => { using (var form = new ReceiveForm()) restored = Ctl<ComboBox>(form, "_destinationCombo").Text; }, null);
                 Assert.Equal(dest, restored);
             }

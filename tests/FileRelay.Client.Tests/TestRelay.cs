@@ -49,11 +49,15 @@ namespace FileRelay.Client.Tests
             // Chaque test part de réglages neufs, comme un premier démarrage.
             string settingsFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "FileRelay", "settings.json");
             if (File.Exists(settingsFile)) File.Delete(settingsFile);
-            typeof(SettingsManager).GetField("_cached", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+            ForgetCachedSettings();
             var s = SettingsManager.Load();
             s.ServerUrl = Url;
             s.MasterKey = MasterKey;
         }
+
+        /// <summary>Comme un nouveau démarrage : le prochain SettingsManager.Load() relit settings.json.</summary>
+        public static void ForgetCachedSettings() =>
+            typeof(SettingsManager).GetField("_cached", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
 
         public ApiClient Api() => new ApiClient(Url, MasterKey);
 
