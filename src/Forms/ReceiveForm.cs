@@ -664,7 +664,8 @@ namespace FileRelay.Client.Forms
                             _progress.Value = pct;
                         });
 
-                        await api.DownloadAsync(f.Id, downloadTarget, progress, _cts.Token);
+                        try { await api.DownloadAsync(f.Id, downloadTarget, progress, _cts.Token); }
+                        catch (OperationCanceledException) when (f.IsDirectory) { try { File.Delete(downloadTarget); } catch { } throw; }
                         doneBefore += f.Size;
 
                         if (f.IsDirectory)
@@ -678,7 +679,7 @@ namespace FileRelay.Client.Forms
                                 // "annulée" handler, not this warning box.
                                 await Task.Run(() => ExtractZipWithBackup(downloadTarget, dest, _cts.Token), _cts.Token);
                             }
-                            catch (OperationCanceledException) { throw; }
+                            catch (OperationCanceledException) { try { File.Delete(downloadTarget); } catch { } throw; }
                             catch (Exception ex)
                             {
                                 // Extraction impossible (archive corrompue, etc.) : on conserve l'archive

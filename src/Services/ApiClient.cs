@@ -193,7 +193,8 @@ namespace FileRelay.Client.Services
             using (var request = new HttpRequestMessage(HttpMethod.Post, "api/files") { Content = content })
             {
                 AttachAuth(request);
-                request.Headers.TryAddWithoutValidation("X-FileRelay-FileName", fileName);
+                // Header values carry ASCII only, so the name goes percent-encoded as UTF-8.
+                request.Headers.TryAddWithoutValidation("X-FileRelay-FileName", Uri.EscapeDataString(fileName));
                 request.Headers.TryAddWithoutValidation("X-FileRelay-Password", password);
                 request.Headers.TryAddWithoutValidation("X-FileRelay-Compression", CompressionAlgo);
                 request.Headers.TryAddWithoutValidation("X-FileRelay-OriginalSize", originalSize.ToString());

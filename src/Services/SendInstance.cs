@@ -35,7 +35,8 @@ namespace FileRelay.Client.Services
                 var form = new SendForm(initialFiles);
                 using (var listener = new IncomingFilesListener(form))
                 {
-                    listener.Start();
+                    // The pipe opens once the window is shown, so no path arrives before its handle.
+                    form.Shown += (s, e) => listener.Start();
                     Application.Run(form);
                 }
 
@@ -133,8 +134,7 @@ namespace FileRelay.Client.Services
                             continue;
                         }
 
-                        // Paths arriving before the window handle exists, or after it closes, are
-                        // dropped.
+                        // Paths arriving after the window closes are dropped.
                         if (_form.IsHandleCreated && !_form.IsDisposed)
                         {
                             try

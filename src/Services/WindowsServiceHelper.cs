@@ -72,6 +72,7 @@ namespace FileRelay.Client.Services
             }
             catch
             {
+                result.Clear();
                 foreach (var svc in ServiceController.GetServices())
                 {
                     result.Add(new WindowsServiceInfo

@@ -175,7 +175,7 @@ namespace FileRelay.Server
         {
             var sender = FindSender(req.Headers["X-FileRelay-Password"]);
             if (sender == null) { Status(res, 403, "Code inconnu ou expiré."); return; }
-            string fileName = req.Headers["X-FileRelay-FileName"];
+            string fileName = Uri.UnescapeDataString(req.Headers["X-FileRelay-FileName"] ?? string.Empty);
             if (string.IsNullOrWhiteSpace(fileName)) { Status(res, 400, "X-FileRelay-FileName manquant."); return; }
 
             var record = new FileRecord

@@ -25,12 +25,13 @@ namespace FileRelay.Client.Tests
             using (var relay = new TestRelay())
             {
                 string file = relay.NewFile("a.txt", "contenu de a");
+                string accented = relay.NewFile("été Ж.txt", "é");
                 relay.NewFile("photos/x.txt", "x");
                 relay.NewFile("photos/sous/y.txt", "y");
                 string code = null;
 
-                Run(() => Application.Run(new SendForm(new[] { file, Path.Combine(relay.Root, "photos") })), null,
-                    Step(() => AllSent(Open<SendForm>(), 2), () => code = Ctl<TextBox>(Open<SendForm>(), "_codeBox").Text));
+                Run(() => Application.Run(new SendForm(new[] { file, Path.Combine(relay.Root, "photos"), accented })), null,
+                    Step(() => AllSent(Open<SendForm>(), 3), () => code = Ctl<TextBox>(Open<SendForm>(), "_codeBox").Text));
 
                 var listed = relay.List(code);
                 var sentFile = listed.Single(f => f.FileName == "a.txt");
@@ -40,6 +41,7 @@ namespace FileRelay.Client.Tests
                 Assert.Equal("gzip", sentFile.Compression);
                 Assert.True(folder.IsDirectory);
                 Assert.Equal(2, folder.EntryCount);
+                Assert.Contains(listed, f => f.FileName == "été Ж.txt");
 
                 await Task.Run(async () =>
                 {
